@@ -50,7 +50,7 @@ public class UIController : MonoBehaviour
     public bool setWeatherInMenu = true;
 
     [Tooltip("Какая погода стоит в меню и с какой начинается игра")]
-    public WeatherController.WeatherClasses menuWeather = WeatherController.WeatherClasses.Clear;
+    public WeatherController.WeatherClasses menuWeather = WeatherController.WeatherClasses.None;
 
     [Header("Гибель")]
     [Tooltip("После гибели корабля заезд начинается заново (сцена не перезагружается)")]
