@@ -2,26 +2,12 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 
-// Движок один на процесс: тесты идут по очереди.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 public class ShipTests
 {
-    // Сцена в игре: меню пройдено, корабль управляется.
-    internal static GameScene Playing()
-    {
-        var s = GameScene.Build();
-        s.World.spawnInterval = 0f;
-        GameScene.Wait(0.1f);
-        Assert.True(GameScene.Click("Play"));
-        GameScene.Wait(s.UI.fadeTime + 0.1f);
-        return s;
-    }
-
     [Fact]
     public void Sailing_HoldingWSpeedsUpWhileWorldAndWaterMoveTowardShip()
     {
-        var s = Playing();
+        var s = Scenes.Playing();
         s.World.islands.count = 0;
         s.World.floating.count = 0;
         s.World.Respawn();
