@@ -147,7 +147,9 @@ namespace UnityEngine
         {
             if (loading || !root.InScene)
                 return;
-            foreach (var c in root.GetComponentsInChildren<Component>())
+            // Как в Unity: встроенные компоненты всей иерархии оживают раньше, чем скрипты получают Awake.
+            var all = root.GetComponentsInChildren<Component>();
+            foreach (var c in all.Where(c => !(c is MonoBehaviour)).Concat(all))
             {
                 if (!c.awoken)
                     Awaken(c);
