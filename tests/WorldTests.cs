@@ -291,6 +291,7 @@ public class WorldTests
         Assert.Equal("Custom/ClipByZone", clip.shader.name);
         Assert.Equal(new Vector4(0f, -3f, 0f, 0f), clip.GetVector("_ClipCenter"));
         Assert.Equal(4f, clip.GetFloat("_ClipRadius"));
+        Assert.Equal(own.GetColor("_BaseColor"), clip.GetColor("_BaseColor")); // цвет рыбы сохранён
         Assert.False(physics.visibleInWater);
 
         fish.transform.position = new Vector3(10f, -3f, 0f);

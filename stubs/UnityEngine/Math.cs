@@ -121,12 +121,6 @@ namespace UnityEngine
             return new Vector3(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
         }
 
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
-        }
-
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
@@ -235,18 +229,6 @@ namespace UnityEngine
 
         public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
         public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-
-        public static Quaternion AngleAxis(float angle, Vector3 axis)
-        {
-            float m = axis.magnitude;
-            if (m < 1e-6f)
-            {
-                return identity;
-            }
-            double half = angle * Mathf.Deg2Rad * 0.5;
-            float s = (float)Math.Sin(half) / m;
-            return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(half));
-        }
 
         // Порядок Unity: сначала Z, потом X, потом Y
         public static Quaternion Euler(float x, float y, float z)

@@ -464,7 +464,7 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         [NonSerialized] internal readonly List<Transform> children = new List<Transform>();
         [NonSerialized] Transform parentField;
@@ -481,10 +481,6 @@ namespace UnityEngine
         public Transform root => parentField == null ? this : parentField.root;
 
         public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
-
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {

@@ -187,8 +187,6 @@ namespace UnityEngine
         Vector4 GetST(string name) => table.values.TryGetValue(name + "_ST", out var v) ? (Vector4)v : new Vector4(1f, 1f, 0f, 0f);
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
