@@ -542,6 +542,18 @@ namespace UnityEngine
             return parentField == null ? p : parentField.TransformPoint(p);
         }
 
+        // Мировой габарит локального бокса: восемь его углов через трансформ.
+        internal Bounds WorldBounds(Vector3 center, Vector3 extents)
+        {
+            var result = new Bounds(TransformPoint(center), Vector3.zero);
+            for (var c = 0; c < 8; c++)
+            {
+                result.Encapsulate(TransformPoint(center + Vector3.Scale(extents,
+                    new Vector3((c & 1) == 0 ? -1f : 1f, (c & 2) == 0 ? -1f : 1f, (c & 4) == 0 ? -1f : 1f))));
+            }
+            return result;
+        }
+
         public Vector3 InverseTransformPoint(Vector3 point)
         {
             var p = parentField == null ? point : parentField.InverseTransformPoint(point);

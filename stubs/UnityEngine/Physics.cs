@@ -7,18 +7,6 @@ namespace UnityEngine
         public bool isTrigger;
 
         public abstract Bounds bounds { get; }
-
-        // Мировой габарит локального бокса через трансформ.
-        protected Bounds WorldBox(Vector3 center, Vector3 half)
-        {
-            var result = new Bounds(transform.TransformPoint(center), Vector3.zero);
-            for (var c = 0; c < 8; c++)
-            {
-                result.Encapsulate(transform.TransformPoint(center + Vector3.Scale(half,
-                    new Vector3((c & 1) == 0 ? -1f : 1f, (c & 2) == 0 ? -1f : 1f, (c & 4) == 0 ? -1f : 1f))));
-            }
-            return result;
-        }
     }
 
     public sealed class BoxCollider : Collider
@@ -26,7 +14,7 @@ namespace UnityEngine
         public Vector3 center;
         public Vector3 size = Vector3.one;
 
-        public override Bounds bounds => WorldBox(center, size * 0.5f);
+        public override Bounds bounds => transform.WorldBounds(center, size * 0.5f);
     }
 
     public sealed class SphereCollider : Collider
@@ -52,7 +40,7 @@ namespace UnityEngine
         public float height = 2f;
 
         // Капсула вдоль локальной оси Y.
-        public override Bounds bounds => WorldBox(center, new Vector3(radius, Mathf.Max(radius, height * 0.5f), radius));
+        public override Bounds bounds => transform.WorldBounds(center, new Vector3(radius, Mathf.Max(radius, height * 0.5f), radius));
     }
 
     public static class Physics

@@ -242,22 +242,8 @@ namespace UnityEngine
             }
         }
 
-        // Мировой габарит: восемь углов собственного габарита меша через трансформ.
-        public Bounds bounds
-        {
-            get
-            {
-                var local = localBounds;
-                var result = new Bounds(transform.TransformPoint(local.center), Vector3.zero);
-                for (var c = 0; c < 8; c++)
-                {
-                    var corner = local.center + Vector3.Scale(local.extents,
-                        new Vector3((c & 1) == 0 ? -1f : 1f, (c & 2) == 0 ? -1f : 1f, (c & 4) == 0 ? -1f : 1f));
-                    result.Encapsulate(transform.TransformPoint(corner));
-                }
-                return result;
-            }
-        }
+        // Мировой габарит собственного габарита меша.
+        public Bounds bounds => transform.WorldBounds(localBounds.center, localBounds.extents);
 
         public void GetPropertyBlock(MaterialPropertyBlock properties)
         {
