@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -59,7 +60,8 @@ public static class Program
     {
         var c = CultureInfo.InvariantCulture;
         if (s.Ship == null)
-            return string.Format(c, "t={0:0.00} objects={1}", Time.time, WorldObject.All.Count);
+            return string.Format(c, "t={0:0.00} objects={1} clipBoxMin={2} shaders={3}", Time.time, WorldObject.All.Count,
+                (Vector3)Shader.GetGlobalVector("_ClipBoxMin"), string.Join(",", WorldObject.All.Select(o => o.GetComponent<Renderer>().sharedMaterial.shader.name)));
         return string.Format(c,
             "t={0:0.00} ui={1} speed={2:0.00} heading={3:0.0} dead={4} distance={5} progress={6:0.00} weather={7} {8} rain={9:0.00} camera={10} objects={11} finished={12}",
             Time.time, s.UI.state, s.Ship.Speed, s.Ship.transform.eulerAngles.y, s.Ship.IsDead ? "yes" : "no",
