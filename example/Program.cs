@@ -43,10 +43,13 @@ public static class Program
                     Console.WriteLine(Status(scene));
                     break;
                 case "report":
-                    scene.World.PrintReport();
-                    break;
                 case "respawn":
-                    scene.World.Respawn();
+                    if (scene.World == null)
+                        Console.WriteLine(parts[0] + ": в этой сцене нет мира");
+                    else if (parts[0] == "report")
+                        scene.World.PrintReport();
+                    else
+                        scene.World.Respawn();
                     break;
                 default:
                     Console.WriteLine("неизвестная команда: " + line);
