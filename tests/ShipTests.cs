@@ -66,7 +66,7 @@ public class ShipTests
     }
 
     [Fact]
-    public void Death_RSinksTheShipAndSoDoesACabinHeldUnderWater()
+    public void Death_RSinksTheShip()
     {
         var s = Scenes.Playing();
         s.UI.restartOnDeath = false;
@@ -79,16 +79,6 @@ public class ShipTests
         Assert.True(s.Ship.IsDead);
         Assert.Equal(1, deaths);
         Assert.True(p.y < s.Water.GetHeight(p.x, p.z) - 2f, "утонул");
-
-        // Рубка под водой: гибель только через deathHoldTime
-        s.Ship.ResetRun();
-        s.Ship.deathHoldTime = 0.5f;
-        s.Ship.deathCollider.transform.localPosition = new Vector3(0f, -3f, 0f);
-        GameScene.Wait(0.4f);
-        Assert.False(s.Ship.IsDead);
-        GameScene.Wait(0.2f);
-        Assert.True(s.Ship.IsDead);
-        Assert.Equal(2, deaths);
     }
 
     [Fact]

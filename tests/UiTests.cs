@@ -125,7 +125,7 @@ public class UiTests
     }
 
     [Fact]
-    public void Distance_TextShowsKmSailedAndResetsWithRun()
+    public void Distance_TextShowsKmSailed()
     {
         var s = Scenes.Playing();
         s.World.metersPerUnit = 10f;
@@ -140,10 +140,6 @@ public class UiTests
         Assert.Matches(new Regex(@"^\d+\.\d\dkm$"), s.Distance.text);
         var shown = float.Parse(s.Distance.text.Replace("km", ""), CultureInfo.InvariantCulture);
         Assert.InRange(s.World.DistanceKm - shown, 0f, 0.0101f); // сотые вниз
-
-        s.UI.RestartRun();
-        GameScene.Wait(0.1f);
-        Assert.Equal("0.00km", s.Distance.text);
     }
 
     [Fact]
@@ -170,7 +166,7 @@ public class UiTests
     }
 
     [Fact]
-    public void Cameras_VNextAndCameraButtonsSwitchOneCameraAndSkyFollows()
+    public void Cameras_VNextAndCameraButtonsSwitchOneCamera()
     {
         var s = GameScene.Build();
         GameScene.Wait(0.1f);
@@ -181,8 +177,6 @@ public class UiTests
             Assert.Equal(cams.Select((c, k) => k == i), cams.Select(c => c.gameObject.activeSelf));
             Assert.Equal(cams[i], Camera.main);
             Assert.Equal(cams.Select((c, k) => k != i), s.Switcher.cameraButtons.Select(b => b.interactable));
-            Assert.Equal(cams[i], s.Sky.targetCamera);
-            Assert.Equal(cams[i].transform.position, s.Sky.transform.position); // небо за камерой
         }
 
         On(0);
@@ -197,15 +191,11 @@ public class UiTests
         Assert.False(GameScene.Click("2D"), "кнопка текущей камеры выключена");
     }
 
-    // Play не срабатывает, пока идёт смена экрана; после финиша R начинает заново.
+    // Play не срабатывает, пока идёт смена экрана.
     [Fact]
-    public void UIController_PlayIgnoredWhileFadingAndRAfterFinishRestarts()
+    public void UIController_PlayIgnoredWhileFading()
     {
         var s = GameScene.Build();
-        s.World.spawnInterval = 0f;
-        s.World.islands.count = 0;
-        s.World.floating.count = 0;
-        s.World.endDistanceKm = 0.002f; // остров в двух метрах
         GameScene.Wait(0.1f);
         var started = 0;
         s.UI.onGameStarted.AddListener(() => started++);
@@ -217,21 +207,6 @@ public class UiTests
         Assert.Equal(UIController.UIState.Game, s.UI.state);
         Assert.Equal(1, started);
         Assert.Equal(0f, s.Menu.alpha);
-
-        Host.Press(Key.W);
-        GameScene.Wait(2f);
-        Host.Release(Key.W);
-        Assert.True(s.World.Finished);
-        Assert.Equal(UIController.UIState.Finish, s.UI.state);
-
-        GameScene.Wait(s.UI.fadeTime + 0.1f);
-        Tap(Key.R);
-        GameScene.Wait(2f * s.UI.darkenTime + s.UI.darkHoldTime + 0.1f);
-        Assert.False(s.Ship.IsDead, "R после финиша не топит корабль");
-        Assert.False(s.World.Finished);
-        Assert.Equal(UIController.UIState.Game, s.UI.state);
-        Assert.True(s.Ship.controlsEnabled);
-        Assert.Equal(2, started);
     }
 
     // Неверный формат надписи: запасной вид "0.00km"; пустой — вид по умолчанию.

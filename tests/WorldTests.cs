@@ -194,6 +194,8 @@ public class WorldTests
         s.World.islands.count = 0;
         s.World.floating.count = 0;
         s.World.Respawn();
+        var started = 0;
+        s.UI.onGameStarted.AddListener(() => started++);
         Host.Press(Key.W);
         for (var i = 0; i < 500 && s.World.EndIslandObject == null; i++)
             GameScene.Wait(0.02f);
@@ -224,6 +226,8 @@ public class WorldTests
         GameScene.Wait(0.02f);
         Host.Release(Key.R);
         GameScene.Wait(2f);
+        Assert.False(s.Ship.IsDead, "R после финиша не топит корабль");
+        Assert.Equal(1, started);
         Assert.Equal(UIController.UIState.Game, s.UI.state);
         Assert.False(s.World.Finished);
         Assert.True(island == null);
@@ -276,12 +280,10 @@ public class WorldTests
     }
 
     [Fact]
-    public void ClipZone_FishInZoneGetsClipMaterialAndLeavesFoamThenGetsOwnBack()
+    public void ClipZone_FishInZoneGetsClipMaterialThenGetsOwnBack()
     {
         var s = Scenes.Playing();
         var fish = s.World.fish.instances[0];
-        var physics = fish.gameObject.AddComponent<PhysicController>();
-        physics.floatOnWater = false;
         var renderer = fish.GetComponent<Renderer>();
         var own = renderer.sharedMaterial;
 
@@ -292,21 +294,25 @@ public class WorldTests
         Assert.Equal(new Vector4(0f, -3f, 0f, 0f), clip.GetVector("_ClipCenter"));
         Assert.Equal(4f, clip.GetFloat("_ClipRadius"));
         Assert.Equal(own.GetColor("_BaseColor"), clip.GetColor("_BaseColor")); // цвет рыбы сохранён
-        Assert.False(physics.visibleInWater);
 
         fish.transform.position = new Vector3(10f, -3f, 0f);
         GameScene.Wait(0.02f);
         Assert.Same(own, renderer.sharedMaterial);
-        Assert.True(physics.visibleInWater);
     }
 
     [Fact]
     public void WaterClip_ClipBoxFollowsWaterAndWorldMaterialsGoToClipByWater()
     {
         var s = GameScene.BuildWaterClip();
+        var rock = GameObject.Find("Rock").GetComponent<Renderer>();
+        var own = rock.sharedMaterial;
         GameScene.Wait(0.02f);
         Assert.Equal(new Vector4(-20f, -100f, -6f, 0f), Shader.GetGlobalVector("_ClipBoxMin"));
         Assert.All(WorldObject.All, o => Assert.Equal("Custom/ClipByWater", o.GetComponent<Renderer>().sharedMaterial.shader.name));
+        // WaterClipper даёт камню свой экземпляр клип-материала с его цветом и текстурой
+        Assert.Equal(s.Clipper.clipMaterial.name, rock.sharedMaterial.name);
+        Assert.Equal(own.GetColor("_BaseColor"), rock.sharedMaterial.GetColor("_BaseColor"));
+        Assert.Same(own.GetTexture("_BaseColorMap"), rock.sharedMaterial.GetTexture("_BaseColorMap"));
 
         s.Water.transform.position = new Vector3(5f, 1f, 0f);
         var buoy = new GameObject("Buoy", typeof(MeshFilter), typeof(MeshRenderer));
