@@ -75,15 +75,15 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0;
-        public Type m_Type1;
+        internal readonly Type required;
+        internal readonly Type alsoRequired;
 
-        public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
+        public RequireComponent(Type requiredComponent) => required = requiredComponent;
 
         public RequireComponent(Type requiredComponent, Type requiredComponent2)
         {
-            m_Type0 = requiredComponent;
-            m_Type1 = requiredComponent2;
+            required = requiredComponent;
+            alsoRequired = requiredComponent2;
         }
     }
 }

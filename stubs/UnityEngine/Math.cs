@@ -44,17 +44,11 @@ namespace UnityEngine
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
         public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
 
         // Unity сравнивает с допуском
-        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944e-11f;
+        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < Mathf.SameSqrDistance;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-
-        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-        public static implicit operator Vector2(Vector4 v) => new Vector2(v.x, v.y);
-        public static implicit operator Vector4(Vector2 v) => new Vector4(v.x, v.y, 0f, 0f);
 
         public bool Equals(Vector2 other) => x.Equals(other.x) && y.Equals(other.y);
         public override bool Equals(object obj) => obj is Vector2 v && Equals(v);
@@ -125,15 +119,9 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
 
-        public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944e-11f;
-        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-
         public bool Equals(Vector3 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z);
-        public override bool Equals(object obj) => obj is Vector3 v && Equals(v);
-        public override int GetHashCode() => HashCode.Combine(x, y, z);
 
         public override string ToString()
         {
@@ -158,18 +146,6 @@ namespace UnityEngine
 
         public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
 
-        public float sqrMagnitude => x * x + y * y + z * z + w * w;
-
-        public static Vector4 operator +(Vector4 a, Vector4 b) => new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
-        public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-        public static Vector4 operator -(Vector4 a) => new Vector4(-a.x, -a.y, -a.z, -a.w);
-        public static Vector4 operator *(Vector4 a, float d) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
-        public static Vector4 operator *(float d, Vector4 a) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
-        public static Vector4 operator /(Vector4 a, float d) => new Vector4(a.x / d, a.y / d, a.z / d, a.w / d);
-
-        public static bool operator ==(Vector4 a, Vector4 b) => (a - b).sqrMagnitude < 9.99999944e-11f;
-        public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
-
         public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
         public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
 
@@ -178,16 +154,13 @@ namespace UnityEngine
             return x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
         }
 
-        public override bool Equals(object obj) => obj is Vector4 v && Equals(v);
-        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-
         public override string ToString()
         {
             return string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2}, {3:F2})", x, y, z, w);
         }
     }
 
-    public struct Quaternion : IEquatable<Quaternion>
+    public struct Quaternion
     {
         public float x;
         public float y;
@@ -226,9 +199,6 @@ namespace UnityEngine
                 v.y + q.w * ty + (q.z * tx - q.x * tz),
                 v.z + q.w * tz + (q.x * ty - q.y * tx));
         }
-
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 
         // Порядок Unity: сначала Z, потом X, потом Y
         public static Quaternion Euler(float x, float y, float z)
@@ -376,19 +346,6 @@ namespace UnityEngine
             }
             return new Quaternion(q.x / n, q.y / n, q.z / n, q.w / n);
         }
-
-        public bool Equals(Quaternion other)
-        {
-            return x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
-        }
-
-        public override bool Equals(object obj) => obj is Quaternion q && Equals(q);
-        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
-        }
     }
 
     public struct Matrix4x4
@@ -456,7 +413,7 @@ namespace UnityEngine
                     case 13: return m31;
                     case 14: return m32;
                     case 15: return m33;
-                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
+                    default: throw new IndexOutOfRangeException("Нет такой клетки матрицы: " + row + ", " + column);
                 }
             }
             set
@@ -479,7 +436,7 @@ namespace UnityEngine
                     case 13: m31 = value; break;
                     case 14: m32 = value; break;
                     case 15: m33 = value; break;
-                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
+                    default: throw new IndexOutOfRangeException("Нет такой клетки матрицы: " + row + ", " + column);
                 }
             }
         }
@@ -512,6 +469,8 @@ namespace UnityEngine
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
         const float Epsilon = float.Epsilon;
+        // векторы и цвета ближе 1e-5 друг к другу считаются равными
+        internal const float SameSqrDistance = 1e-5f * 1e-5f;
 
         public static float Sin(float f) => MathF.Sin(f);
         public static float Cos(float f) => MathF.Cos(f);
@@ -680,7 +639,7 @@ namespace UnityEngine
         public static bool operator ==(Color x, Color y)
         {
             float dr = x.r - y.r, dg = x.g - y.g, db = x.b - y.b, da = x.a - y.a;
-            return dr * dr + dg * dg + db * db + da * da < 9.99999944e-11f;
+            return dr * dr + dg * dg + db * db + da * da < Mathf.SameSqrDistance;
         }
 
         public static bool operator !=(Color x, Color y) => !(x == y);
@@ -699,42 +658,28 @@ namespace UnityEngine
         }
     }
 
-    public struct Bounds : IEquatable<Bounds>
+    public struct Bounds
     {
-        Vector3 m_center;
-        Vector3 m_extents;
+        Vector3 middle;
+        Vector3 halfSize;
 
         public Bounds(Vector3 center, Vector3 size)
         {
-            m_center = center;
-            m_extents = size * 0.5f;
+            middle = center;
+            halfSize = size * 0.5f;
         }
 
-        public Vector3 center
-        {
-            get => m_center;
-            set => m_center = value;
-        }
+        public Vector3 center => middle;
+        public Vector3 size => halfSize * 2f;
+        public Vector3 extents => halfSize;
 
-        public Vector3 size
-        {
-            get => m_extents * 2f;
-            set => m_extents = value * 0.5f;
-        }
-
-        public Vector3 extents
-        {
-            get => m_extents;
-            set => m_extents = value;
-        }
-
-        public Vector3 min => m_center - m_extents;
-        public Vector3 max => m_center + m_extents;
+        public Vector3 min => middle - halfSize;
+        public Vector3 max => middle + halfSize;
 
         void SetMinMax(Vector3 lo, Vector3 hi)
         {
-            m_extents = (hi - lo) * 0.5f;
-            m_center = lo + m_extents;
+            halfSize = (hi - lo) * 0.5f;
+            middle = lo + halfSize;
         }
 
         public void Encapsulate(Vector3 point)
@@ -752,7 +697,7 @@ namespace UnityEngine
         public void Expand(float amount)
         {
             float h = amount * 0.5f;
-            m_extents = new Vector3(m_extents.x + h, m_extents.y + h, m_extents.z + h);
+            halfSize = new Vector3(halfSize.x + h, halfSize.y + h, halfSize.z + h);
         }
 
         public bool Contains(Vector3 point)
@@ -771,15 +716,6 @@ namespace UnityEngine
             float dy = Math.Max(Math.Max(lo.y - point.y, 0f), point.y - hi.y);
             float dz = Math.Max(Math.Max(lo.z - point.z, 0f), point.z - hi.z);
             return dx * dx + dy * dy + dz * dz;
-        }
-
-        public bool Equals(Bounds other) => m_center.Equals(other.m_center) && m_extents.Equals(other.m_extents);
-        public override bool Equals(object obj) => obj is Bounds bo && Equals(bo);
-        public override int GetHashCode() => HashCode.Combine(m_center, m_extents);
-
-        public override string ToString()
-        {
-            return "Center: " + m_center + ", Extents: " + m_extents;
         }
     }
 

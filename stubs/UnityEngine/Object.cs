@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, DontSave = 52 }
+    public enum HideFlags { DontSave = 52 }
 
     public class Object
     {
@@ -32,8 +32,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-
-        public static implicit operator bool(Object o) => !IsNull(o);
 
         public override bool Equals(object other) => other is Object o ? this == o : other == null && IsNull(this);
 
@@ -205,14 +203,11 @@ namespace UnityEngine
         [NonSerialized] internal string tagName = "Untagged";
         [NonSerialized] internal bool activeSelfField = true;
         [NonSerialized] internal bool asset;
-        [NonSerialized] internal readonly int order;
         [NonSerialized] int layerIndex;
-        static int created;
 
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
-            order = created++;
             var rect = Array.IndexOf(components, typeof(RectTransform)) >= 0;
             Attach(rect ? new RectTransform() : new Transform());
             Host.objects.Add(this);
@@ -287,7 +282,7 @@ namespace UnityEngine
         {
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
             {
-                foreach (var t in new[] { req.m_Type0, req.m_Type1 })
+                foreach (var t in new[] { req.required, req.alsoRequired })
                 {
                     if (t != null && GetComponent(t) == null)
                         AddComponent(t);
@@ -401,19 +396,7 @@ namespace UnityEngine
 
         public Transform transform => owner.transform;
 
-        public new string name
-        {
-            get { return owner.name; }
-            set { owner.name = value; }
-        }
-
-        public string tag
-        {
-            get { return owner.tag; }
-            set { owner.tag = value; }
-        }
-
-        public bool CompareTag(string tag) => owner.CompareTag(tag);
+        public new string name => owner.name;
 
         public T GetComponent<T>() => owner.GetComponent<T>();
 
@@ -472,11 +455,7 @@ namespace UnityEngine
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
 
-        public Transform parent
-        {
-            get { return parentField; }
-            set { SetParent(value, true); }
-        }
+        public Transform parent => parentField;
 
         public Transform root => parentField == null ? this : parentField.root;
 
@@ -522,11 +501,7 @@ namespace UnityEngine
 
         public Vector3 lossyScale => parentField == null ? localScale : Vector3.Scale(parentField.lossyScale, localScale);
 
-        public Vector3 eulerAngles
-        {
-            get { return rotation.eulerAngles; }
-            set { rotation = Quaternion.Euler(value); }
-        }
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         public Vector3 forward => rotation * Vector3.forward;
 

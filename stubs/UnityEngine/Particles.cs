@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum ParticleSystemSimulationSpace { Local, World }
 
-    public enum ParticleSystemShapeType { Sphere, Box }
+    public enum ParticleSystemShapeType { Box }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
@@ -130,7 +130,6 @@ namespace UnityEngine
                 position = transform.TransformPoint(local),
                 velocity = transform.rotation * Vector3.forward * startSpeed.Evaluate(Next()),
                 remainingLifetime = lifetime,
-                startLifetime = lifetime,
             });
         }
 
@@ -141,7 +140,6 @@ namespace UnityEngine
             public Vector3 position;
             public Vector3 velocity;
             public float remainingLifetime;
-            public float startLifetime;
         }
 
         public struct MinMaxCurve
@@ -171,14 +169,14 @@ namespace UnityEngine
 
             internal MainModule(ParticleSystem ps) => this.ps = ps;
 
-            public bool loop { get => ps.loop; set => ps.loop = value; }
-            public bool playOnAwake { get => ps.playOnAwake; set => ps.playOnAwake = value; }
-            public ParticleSystemSimulationSpace simulationSpace { get => ps.simulationSpace; set => ps.simulationSpace = value; }
-            public MinMaxCurve startSpeed { get => ps.startSpeed; set => ps.startSpeed = value; }
-            public MinMaxCurve startLifetime { get => ps.startLifetime; set => ps.startLifetime = value; }
-            public MinMaxCurve startSize { get => ps.startSize; set => ps.startSize = value; }
-            public Color startColor { get => ps.startColor; set => ps.startColor = value; }
-            public float gravityModifier { get => ps.gravityModifier; set => ps.gravityModifier = value; }
+            public bool loop { set => ps.loop = value; }
+            public bool playOnAwake { set => ps.playOnAwake = value; }
+            public ParticleSystemSimulationSpace simulationSpace { set => ps.simulationSpace = value; }
+            public MinMaxCurve startSpeed { set => ps.startSpeed = value; }
+            public MinMaxCurve startLifetime { set => ps.startLifetime = value; }
+            public MinMaxCurve startSize { set => ps.startSize = value; }
+            public Color startColor { set => ps.startColor = value; }
+            public float gravityModifier { set => ps.gravityModifier = value; }
             public int maxParticles { get => ps.maxParticles; set => ps.maxParticles = value; }
         }
 
@@ -188,7 +186,7 @@ namespace UnityEngine
 
             internal EmissionModule(ParticleSystem ps) => this.ps = ps;
 
-            public bool enabled { get => ps.emissionEnabled; set => ps.emissionEnabled = value; }
+            public bool enabled { set => ps.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => ps.rateOverTime; set => ps.rateOverTime = value; }
         }
 
@@ -198,9 +196,9 @@ namespace UnityEngine
 
             internal ShapeModule(ParticleSystem ps) => this.ps = ps;
 
-            public bool enabled { get => ps.shapeEnabled; set => ps.shapeEnabled = value; }
-            public ParticleSystemShapeType shapeType { get => ps.shapeType; set => ps.shapeType = value; }
-            public Vector3 scale { get => ps.shapeScale; set => ps.shapeScale = value; }
+            public bool enabled { set => ps.shapeEnabled = value; }
+            public ParticleSystemShapeType shapeType { set => ps.shapeType = value; }
+            public Vector3 scale { set => ps.shapeScale = value; }
         }
 
         public struct VelocityOverLifetimeModule
@@ -209,11 +207,11 @@ namespace UnityEngine
 
             internal VelocityOverLifetimeModule(ParticleSystem ps) => this.ps = ps;
 
-            public bool enabled { get => ps.velocityEnabled; set => ps.velocityEnabled = value; }
-            public ParticleSystemSimulationSpace space { get => ps.velocitySpace; set => ps.velocitySpace = value; }
+            public bool enabled { set => ps.velocityEnabled = value; }
+            public ParticleSystemSimulationSpace space { set => ps.velocitySpace = value; }
             public MinMaxCurve x { get => ps.velocityX; set => ps.velocityX = value; }
-            public MinMaxCurve y { get => ps.velocityY; set => ps.velocityY = value; }
-            public MinMaxCurve z { get => ps.velocityZ; set => ps.velocityZ = value; }
+            public MinMaxCurve y { set => ps.velocityY = value; }
+            public MinMaxCurve z { set => ps.velocityZ = value; }
         }
     }
 }

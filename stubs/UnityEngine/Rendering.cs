@@ -21,6 +21,9 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         Vector3[] vertexArray = new Vector3[0];
+        Vector3[] normalArray = new Vector3[0];
+        Color[] colorArray = new Color[0];
+        IndexFormat format;
 
         public Vector3[] vertices
         {
@@ -35,11 +38,11 @@ namespace UnityEngine
             }
         }
 
-        public Vector3[] normals { get; set; } = new Vector3[0];
-        public Color[] colors { get; set; } = new Color[0];
+        public Vector3[] normals { set => normalArray = value; }
+        public Color[] colors { set => colorArray = value; }
         public int[] triangles { get; set; } = new int[0];
         public Bounds bounds { get; set; }
-        public IndexFormat indexFormat { get; set; }
+        public IndexFormat indexFormat { set => format = value; }
 
         public void Clear()
         {
@@ -138,8 +141,6 @@ namespace UnityEngine
         public int renderQueue { get; set; } = 2000;
 
         public bool HasProperty(string name) => table.values.ContainsKey(name);
-
-        public bool HasProperty(int nameID) => HasProperty(PropertyTable.Name(nameID));
 
         public void SetColor(string name, Color value) => table.values[name] = value;
 
@@ -270,7 +271,7 @@ namespace UnityEngine
     {
     }
 
-    public enum ParticleSystemRenderMode { Billboard, Stretch }
+    public enum ParticleSystemRenderMode { Stretch }
 
     public sealed class ParticleSystemRenderer : Renderer
     {
@@ -315,7 +316,7 @@ namespace UnityEngine
 
     public static class Gizmos
     {
-        public static Color color { get; set; }
+        public static Color color { set { } }
 
         public static void DrawWireSphere(Vector3 center, float radius)
         {

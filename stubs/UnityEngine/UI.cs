@@ -26,16 +26,14 @@ namespace UnityEngine.Events
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public struct Rect
     {
-        public float x, y, width, height;
+        public float width, height;
 
         public Rect(float x, float y, float width, float height)
         {
-            this.x = x;
-            this.y = y;
             this.width = width;
             this.height = height;
         }
