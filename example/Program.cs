@@ -42,14 +42,15 @@ public static class Program
                     GameScene.Wait(float.Parse(arg, CultureInfo.InvariantCulture));
                     Console.WriteLine(Status(scene));
                     break;
+                case "report" when scene.World == null:
+                case "respawn" when scene.World == null:
+                    Console.WriteLine(parts[0] + ": в этой сцене нет мира");
+                    break;
                 case "report":
+                    scene.World.PrintReport();
+                    break;
                 case "respawn":
-                    if (scene.World == null)
-                        Console.WriteLine(parts[0] + ": в этой сцене нет мира");
-                    else if (parts[0] == "report")
-                        scene.World.PrintReport();
-                    else
-                        scene.World.Respawn();
+                    scene.World.Respawn();
                     break;
                 default:
                     Console.WriteLine("неизвестная команда: " + line);

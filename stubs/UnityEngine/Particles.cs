@@ -13,14 +13,9 @@ namespace UnityEngine
 
     public sealed class ParticleSystem : Component
     {
-        bool loop = true;
         bool playOnAwake = true;
-        ParticleSystemSimulationSpace simulationSpace;
         MinMaxCurve startSpeed = 5f;
         MinMaxCurve startLifetime = 5f;
-        MinMaxCurve startSize = 1f;
-        Color startColor = Color.white;
-        float gravityModifier;
         int maxParticles = 1000;
         bool emissionEnabled = true;
         MinMaxCurve rateOverTime = 10f;
@@ -169,14 +164,16 @@ namespace UnityEngine
 
             internal MainModule(ParticleSystem ps) => this.ps = ps;
 
-            public bool loop { set => ps.loop = value; }
+            // Частицы всегда в мировых координатах, система всегда повторяется, размер, цвет и тяжесть
+            // видны только при отрисовке: эти настройки заглушка не хранит.
+            public bool loop { set { } }
+            public ParticleSystemSimulationSpace simulationSpace { set { } }
+            public MinMaxCurve startSize { set { } }
+            public Color startColor { set { } }
+            public float gravityModifier { set { } }
             public bool playOnAwake { set => ps.playOnAwake = value; }
-            public ParticleSystemSimulationSpace simulationSpace { set => ps.simulationSpace = value; }
             public MinMaxCurve startSpeed { set => ps.startSpeed = value; }
             public MinMaxCurve startLifetime { set => ps.startLifetime = value; }
-            public MinMaxCurve startSize { set => ps.startSize = value; }
-            public Color startColor { set => ps.startColor = value; }
-            public float gravityModifier { set => ps.gravityModifier = value; }
             public int maxParticles { get => ps.maxParticles; set => ps.maxParticles = value; }
         }
 

@@ -21,9 +21,6 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         Vector3[] vertexArray = new Vector3[0];
-        Vector3[] normalArray = new Vector3[0];
-        Color[] colorArray = new Color[0];
-        IndexFormat format;
 
         public Vector3[] vertices
         {
@@ -38,17 +35,16 @@ namespace UnityEngine
             }
         }
 
-        public Vector3[] normals { set => normalArray = value; }
-        public Color[] colors { set => colorArray = value; }
+        // Нормали, цвета вершин и формат индексов нужны только отрисовке: заглушка их не хранит.
+        public Vector3[] normals { set { } }
+        public Color[] colors { set { } }
         public int[] triangles { get; set; } = new int[0];
         public Bounds bounds { get; set; }
-        public IndexFormat indexFormat { set => format = value; }
+        public IndexFormat indexFormat { set { } }
 
         public void Clear()
         {
             vertices = new Vector3[0];
-            normals = new Vector3[0];
-            colors = new Color[0];
             triangles = new int[0];
         }
 
@@ -58,18 +54,6 @@ namespace UnityEngine
 
         public void RecalculateNormals()
         {
-            var n = new Vector3[vertexArray.Length];
-            for (var i = 0; i + 2 < triangles.Length; i += 3)
-            {
-                int a = triangles[i], b = triangles[i + 1], c = triangles[i + 2];
-                var face = Vector3.Cross(vertexArray[b] - vertexArray[a], vertexArray[c] - vertexArray[a]);
-                n[a] += face;
-                n[b] += face;
-                n[c] += face;
-            }
-            for (var i = 0; i < n.Length; i++)
-                n[i] = n[i].normalized;
-            normals = n;
         }
     }
 
