@@ -23,23 +23,24 @@ public static class Program
             var arg = parts.Length > 1 ? parts[1].Trim() : "";
             switch (parts[0])
             {
-                case "hold":
-                    Host.Press(Enum.Parse<Key>(arg));
+                // Опечатка в клавише или в секундах — как неизвестная команда (default)
+                case "hold" when Enum.TryParse(arg, out Key key):
+                    Host.Press(key);
                     break;
-                case "release":
-                    Host.Release(Enum.Parse<Key>(arg));
+                case "release" when Enum.TryParse(arg, out Key key):
+                    Host.Release(key);
                     break;
-                case "tap":
-                    Host.Press(Enum.Parse<Key>(arg));
+                case "tap" when Enum.TryParse(arg, out Key key):
+                    Host.Press(key);
                     Host.Step(GameScene.FrameTime);
-                    Host.Release(Enum.Parse<Key>(arg));
+                    Host.Release(key);
                     break;
                 case "click":
                     if (!GameScene.Click(arg))
                         Console.WriteLine("click " + arg + ": кнопка недоступна");
                     break;
-                case "wait":
-                    GameScene.Wait(float.Parse(arg, CultureInfo.InvariantCulture));
+                case "wait" when float.TryParse(arg, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var seconds):
+                    GameScene.Wait(seconds);
                     Console.WriteLine(Status(scene));
                     break;
                 case "report" when scene.World == null:

@@ -61,6 +61,23 @@ public class UiTests
         }
         Assert.Equal(1, quit);
         Assert.False(Application.isPlaying);
+
+        // Из примера: опечатка в клавише или в секундах сообщается и пропускается, Exit выходит
+        var output = new System.IO.StringWriter();
+        var console = System.Console.Out;
+        System.Console.SetIn(new System.IO.StringReader("hold Foo\nwait x\nwait 0.1\nclick Exit\nwait 1\n"));
+        System.Console.SetOut(output);
+        try
+        {
+            Program.Main(new string[0]);
+        }
+        finally
+        {
+            System.Console.SetOut(console);
+        }
+        var lines = output.ToString().Split('\n', System.StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal(new[] { "неизвестная команда: hold Foo", "неизвестная команда: wait x" }, lines[..2]);
+        Assert.Single(lines, l => l.StartsWith("t="));
     }
 
     [Fact]

@@ -298,6 +298,12 @@ public class WorldTests
         fish.transform.position = new Vector3(10f, -3f, 0f);
         GameScene.Wait(0.02f);
         Assert.Same(own, renderer.sharedMaterial);
+
+        // Зона с масштабом: радиус для шейдера — мировой
+        s.ClipZone.transform.localScale = Vector3.one * 2f;
+        fish.transform.position = new Vector3(0f, -3f, 0f);
+        GameScene.Wait(0.02f);
+        Assert.Equal(8f, renderer.sharedMaterial.GetFloat("_ClipRadius"));
     }
 
     [Fact]

@@ -22,6 +22,8 @@ public class WorldObject : MonoBehaviour
 
     // Исходные слои объекта и детей, пока он спрятан на скрытом слое
     readonly Dictionary<GameObject, int> savedLayers = new Dictionary<GameObject, int>();
+    // Исходная отрисовка моделей, пока объект спрятан без слоя
+    readonly Dictionary<Renderer, bool> savedEnabled = new Dictionary<Renderer, bool>();
 
     void OnEnable()
     {
@@ -47,7 +49,7 @@ public class WorldObject : MonoBehaviour
     }
 
     // Спрятать или показать: со скрытым слоем (>= 0) объект и дети переходят на него и обратно
-    // на свои слои, без слоя (-1) выключается и включается отрисовка
+    // на свои слои, без слоя (-1) отрисовка выключается, а потом возвращается прежняя
     public void SetVisible(bool visible, int hiddenLayer)
     {
         Visible = visible;
@@ -69,6 +71,15 @@ public class WorldObject : MonoBehaviour
         }
 
         foreach (var r in GetComponentsInChildren<Renderer>(true))
-            r.enabled = visible;
+        {
+            if (!visible)
+            {
+                if (!savedEnabled.ContainsKey(r)) savedEnabled[r] = r.enabled;
+                r.enabled = false;
+            }
+            else if (savedEnabled.TryGetValue(r, out var on))
+                r.enabled = on;
+        }
+        if (visible) savedEnabled.Clear();
     }
 }

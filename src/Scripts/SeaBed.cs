@@ -59,6 +59,7 @@ public class SeaBed : MonoBehaviour
     int lastSeed;
     Color lastColor;
     Vector2 lastScroll = new Vector2(float.NaN, float.NaN);
+    Vector2 lastWaterXZ;
 
     const float Inset = 0.03f; // дно чуть выше и уже «пола» воды
 
@@ -119,10 +120,12 @@ public class SeaBed : MonoBehaviour
         }
 
         Vector2 scroll = Scroll;
+        Vector2 waterXZ = new Vector2(wp.x, wp.z); // рельеф считается под водой: сдвиг воды тоже меняет высоты
         if (rebuilt || scroll != lastScroll || height != lastHeight || hillSize != lastHill
-            || detail != lastDetail || seed != lastSeed || floorY != lastBaseY)
+            || detail != lastDetail || seed != lastSeed || floorY != lastBaseY || waterXZ != lastWaterXZ)
         {
             lastScroll = scroll;
+            lastWaterXZ = waterXZ;
             lastHeight = height;
             lastHill = hillSize;
             lastDetail = detail;

@@ -59,7 +59,7 @@ public class ClipZoneVolume : MonoBehaviour
     {
         Renderer[] renderers = go.GetComponentsInChildren<Renderer>(true);
 
-        // Параметры шейдера берём из коллайдера зоны.
+        // Параметры шейдера берём из коллайдера зоны, в мировых размерах (с масштабом зоны).
         // Бокс — половина его размера, сфера и капсула — радиус.
         bool sphere = useSphere;
         Vector3 boxHalf = boxHalfExtents;
@@ -67,9 +67,20 @@ public class ClipZoneVolume : MonoBehaviour
         Collider col = GetComponent<Collider>();
         if (col != null)
         {
-            if (col is BoxCollider bc) { sphere = false; boxHalf = bc.size * 0.5f; }
-            else if (col is SphereCollider sc) { sphere = true; sphereR = sc.radius; }
-            else if (col is CapsuleCollider cap) { sphere = true; sphereR = Mathf.Max(cap.radius, cap.height * 0.5f); }
+            Vector3 ext = col.bounds.extents;
+            if (col is BoxCollider) { sphere = false; boxHalf = ext; }
+            else if (col is SphereCollider) { sphere = true; sphereR = ext.x; }
+            else if (col is CapsuleCollider) { sphere = true; sphereR = Mathf.Max(ext.x, Mathf.Max(ext.y, ext.z)); }
+        }
+
+        // Объекты, уничтоженные или выключенные в зоне, выхода не получат: их материалы возвращаем, копии освобождаем.
+        foreach (Renderer gone in new List<Renderer>(originals.Keys))
+        {
+            if (gone != null && gone.gameObject.activeInHierarchy) continue;
+            if (gone != null) gone.sharedMaterials = originals[gone];
+            foreach (Material mat in clipped[gone]) if (mat != null) Object.Destroy(mat);
+            originals.Remove(gone);
+            clipped.Remove(gone);
         }
 
         for (int i = 0; i < renderers.Length; i++)
@@ -140,6 +151,13 @@ public class ClipZoneVolume : MonoBehaviour
                 if (phys != null) phys.visibleInWater = true;
             }
         }
+    }
+
+    private void OnDestroy()
+    {
+        // Зона уничтожена с объектами внутри: возвращаем им свои материалы.
+        foreach (Renderer rend in new List<Renderer>(originals.Keys))
+            if (rend != null) ApplyClip(rend.gameObject, false);
     }
 
     private void OnDrawGizmosSelected()
