@@ -128,10 +128,10 @@ public class PhysicController : MonoBehaviour
     static bool AxisOverlap(Vector2 axis, Vector2 d, Vector2 hA, Vector2 rA, Vector2 fA,
                             Vector2 hB, Vector2 rB, Vector2 fB, ref Vector2 normal, ref float depth)
     {
-        float rad = hA.x * Mathf.Abs(Vector2.Dot(rA, axis)) + hA.y * Mathf.Abs(Vector2.Dot(fA, axis));
-        float rbd = hB.x * Mathf.Abs(Vector2.Dot(rB, axis)) + hB.y * Mathf.Abs(Vector2.Dot(fB, axis));
+        float radiusA = hA.x * Mathf.Abs(Vector2.Dot(rA, axis)) + hA.y * Mathf.Abs(Vector2.Dot(fA, axis));
+        float radiusB = hB.x * Mathf.Abs(Vector2.Dot(rB, axis)) + hB.y * Mathf.Abs(Vector2.Dot(fB, axis));
         float dot = Vector2.Dot(d, axis);
-        float o = rad + rbd - Mathf.Abs(dot);
+        float o = radiusA + radiusB - Mathf.Abs(dot);
         if (o < 0f) return false;
         if (o < depth) { depth = o; normal = dot > 0f ? -axis : axis; }
         return true;

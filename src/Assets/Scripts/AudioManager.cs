@@ -170,9 +170,9 @@ public class AudioManager : MonoBehaviour
 
     private void ScheduleNextThunder()
     {
-        float minS = Mathf.Max(0f, Mathf.Min(thunderIntervalMs.x, thunderIntervalMs.y));
-        float maxS = Mathf.Max(minS, Mathf.Max(thunderIntervalMs.x, thunderIntervalMs.y));
-        nextThunderTime = Time.time + Random.Range(minS, maxS) / 1000f;
+        float minMs = Mathf.Max(0f, Mathf.Min(thunderIntervalMs.x, thunderIntervalMs.y));
+        float maxMs = Mathf.Max(minMs, Mathf.Max(thunderIntervalMs.x, thunderIntervalMs.y));
+        nextThunderTime = Time.time + Random.Range(minMs, maxMs) / 1000f;
     }
 
     // level: 0 — None, 1 — small, 2 — medium, 3 — high.

@@ -326,11 +326,11 @@ public class WaterController : MonoBehaviour
             Vector2 vel = p.wake ? p.RelativeVelocity : Vector2.zero;
             Vector3 forward = p.transform.forward;
             float horizLen = Mathf.Sqrt(forward.x * forward.x + forward.z * forward.z);
-            float rightX = horizLen > 0.0001f ? forward.x / horizLen : 0f;
-            float rightZ = horizLen > 0.0001f ? forward.z / horizLen : 1f;
+            float forwardX = horizLen > 0.0001f ? forward.x / horizLen : 0f;
+            float forwardZ = horizLen > 0.0001f ? forward.z / horizLen : 1f;
             foamObjects[count] = new Vector4(ox, oz, p.footprint.x, p.footprint.y);
             foamObjectVel[count] = new Vector4(vel.x, vel.y, 0f, 0f);
-            foamObjectRot[count] = new Vector4(rightX, rightZ, p.outline ? 1f : 0f, 0f);
+            foamObjectRot[count] = new Vector4(forwardX, forwardZ, p.outline ? 1f : 0f, 0f);
             count++;
         }
         for (int i = count; i < MaxFoamObjects; i++)

@@ -121,47 +121,47 @@ public class WeatherController : MonoBehaviour
         applied = true;
         appliedWeather = nowWeather;
 
-        float waterScale = 1f;
-        float waterStrength = 1f;
-        float waterFrequency = 1f;
+        float waterIntensity = 1f;
+        float waterSpeed = 1f;
+        float waterSize = 1f;
 
         // Нет погоды — влияния нет
         if (nowWeather == WeatherClasses.None)
         {
             DayCircle.floatsModificatorIntensity = new float[] { 1f, 1f };
-            waterScale = 1f;
-            waterStrength = 1f;
-            waterFrequency = 1f;
+            waterIntensity = 1f;
+            waterSpeed = 1f;
+            waterSize = 1f;
         }
 
         // Маленькая погода — небольшая волна
         if (nowWeather == WeatherClasses.small)
         {
             DayCircle.floatsModificatorIntensity = new float[] { 0.8f, 0.8f };
-            waterScale = 2f;
-            waterStrength = 1.15f;
-            waterFrequency = 1.1f;
+            waterIntensity = 2f;
+            waterSpeed = 1.15f;
+            waterSize = 1.1f;
         }
 
         // Средняя погода — заметная волна
         if (nowWeather == WeatherClasses.medium)
         {
             DayCircle.floatsModificatorIntensity = new float[] { 0.6f, 0.6f };
-            waterScale = 2f;
-            waterStrength = 1.6f;
-            waterFrequency = 1.25f;
+            waterIntensity = 2f;
+            waterSpeed = 1.6f;
+            waterSize = 1.25f;
         }
 
         // Большая погода — сильная волна
         if (nowWeather == WeatherClasses.high)
         {
             DayCircle.floatsModificatorIntensity = new float[] { 0.5f, 0.6f };
-            waterScale = 3f;
-            waterStrength = 1.6f;
-            waterFrequency = 1.6f;
+            waterIntensity = 3f;
+            waterSpeed = 1.6f;
+            waterSize = 1.6f;
         }
 
         if (water != null)
-            water.SetWeatherMultipliers(waterScale, waterStrength, waterFrequency);
+            water.SetWeatherMultipliers(waterIntensity, waterSpeed, waterSize);
     }
 }
