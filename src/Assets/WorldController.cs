@@ -166,7 +166,7 @@ public class WorldController : MonoBehaviour
     SpawnCategory[] categories;
     Coroutine spawnRoutine;
     readonly Dictionary<Material, Material> clipMaterials = new Dictionary<Material, Material>();
-    readonly bool[] warnedEmpty = new bool[5];
+    readonly bool[] warnedEmpty = new bool[CategoryNames.Length];
 
     public Transform Root => root;
     public bool IsSpawning => spawnRoutine != null;

@@ -21,7 +21,7 @@ public class AudioManager : MonoBehaviour
 
         public LoopChannel(GameObject host)
         {
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < sources.Length; i++)
             {
                 AudioSource s = host.AddComponent<AudioSource>();
                 s.loop = true;
@@ -47,7 +47,7 @@ public class AudioManager : MonoBehaviour
         // volume — целевая громкость активного канала до умножения на fade.
         public void Update(float volume, float fadeStep)
         {
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < sources.Length; i++)
             {
                 bool isActive = (i == active) && sources[i].clip != null;
                 fade[i] = Mathf.MoveTowards(fade[i], isActive ? 1f : 0f, fadeStep);

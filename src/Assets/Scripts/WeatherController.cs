@@ -95,7 +95,7 @@ public class WeatherController : MonoBehaviour
         if (changeMode == ChangeMode.Random)
         {
             // Любой уровень, кроме текущего
-            int next = Random.Range(0, 3);
+            int next = Random.Range(0, (int)WeatherClasses.high);
             if (next >= current)
                 next++;
             return (WeatherClasses)next;
